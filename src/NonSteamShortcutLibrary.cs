@@ -35,7 +35,7 @@ internal static class SteamShortcutLibrary
         return result.OrderBy(x => x.Name, StringComparer.OrdinalIgnoreCase).ThenBy(x => x.SteamUserId).ToList();
     }
 
-    public static (string UserId, string Backup) Add(SftpClient client, string name, string executable)
+    public static (string SteamUserId, string Backup) Add(SftpClient client, string name, string executable)
     {
         var users = FindUsers(client);
         if (users.Count == 0)

@@ -120,7 +120,7 @@ internal sealed partial class MainForm
         return (includes.Count == 0 || includes.Any(x => WildcardMatch(relative, x))) && !excludes.Any(x => WildcardMatch(relative, x));
     }
 
-    private static List<string> SplitPatterns(string patterns) => patterns.Split(new[] { ';', ',' }, StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries).ToList();
+    private static List<string> SplitPatterns(string patterns) => patterns.Split(new[] { ';', ',' }, StringSplitOptions.RemoveEmptyEntries).Select(x => x.Trim()).Where(x => x.Length > 0).ToList();
 
     private static bool WildcardMatch(string value, string pattern)
     {

@@ -69,7 +69,7 @@ internal sealed partial class MainForm : Form
             var result = await Task.Run(() =>
             {
                 CloseSteamForShortcutChange();
-                return SteamShortcutLibrary.Add(client, entry.Path, prompt.Value, entry.Length);
+                return SteamShortcutLibrary.Add(client, prompt.Value.Trim(), entry.Path);
             });
             Log($"Added Non-Steam shortcut '{prompt.Value.Trim()}' for Steam user {result.SteamUserId}. Backup: {result.Backup}");
             managerStatus.Text = "Added " + prompt.Value.Trim() + " to Steam.";

@@ -1,0 +1,4 @@
+namespace Copy2Deck;
+
+/// <summary>Follows the items of the conflict box.</summary>
+internal enum ConflictPolicy { Smart, OverwriteAll, SkipAll, Ask }
