@@ -62,6 +62,7 @@ internal sealed partial class MainForm
     {
         TableLayoutPanel card = Card(1);
         card.AutoSize = false;
+        card.Anchor |= AnchorStyles.Bottom;
         card.Margin = new Padding(3, 12, 3, 3);
         card.MinimumSize = new Size(0, 160);
         card.RowStyles.Add(new RowStyle(SizeType.AutoSize));
@@ -74,22 +75,29 @@ internal sealed partial class MainForm
     private Control BuildDeckManager()
     {
         string home = Environment.GetFolderPath(Environment.SpecialFolder.UserProfile);
+        string documents = Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments);
         QuickLocation[] places =
         [
             new("Home", home),
             new("Desktop", Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory)),
-            new("Documents", Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments)),
+            new("Documents", documents != home ? documents : Path.Combine(home, "Documents")), // Mono answers the home folder
             new("Downloads", Path.Combine(home, "Downloads")),
             new("Pictures", Environment.GetFolderPath(Environment.SpecialFolder.MyPictures)),
             new("Music", Environment.GetFolderPath(Environment.SpecialFolder.MyMusic)),
             new("Videos", Environment.GetFolderPath(Environment.SpecialFolder.MyVideos))
         ];
-        // Mono maps several special folders to the home folder; list each folder once.
+        // A special folder can be the home folder itself (Mono, XDG settings); list each folder once.
         foreach (QuickLocation place in places.Where(x => x.Path.Length > 0 && Directory.Exists(x.Path)).GroupBy(x => x.Path).Select(x => x.First()))
             localQuickLocations.Items.Add(place);
         AddFileColumns(localList);
         AddFileColumns(managerList);
         LoadLocalDirectory(localPathBox.Text);
+        // The form's AcceptButton (Connect) would take Enter from the path boxes, whose KeyDown opens the typed folder.
+        foreach (TextBox box in new[] { localPathBox, managerPathBox })
+        {
+            box.Enter += (_, _) => AcceptButton = null;
+            box.Leave += (_, _) => AcceptButton = connectButton;
+        }
 
         TableLayoutPanel local = FilePane("This PC", localQuickLocations, localPathBox, localUpButton, localRefreshButton, localList);
         TableLayoutPanel deck = FilePane("Steam Deck", managerQuickLocations, managerPathBox, managerUpButton, managerRefreshButton, managerList);
@@ -190,23 +198,23 @@ internal sealed partial class MainForm
         if (list.Columns.Count < 4)
             return;
         int others = list.Columns[1].Width + list.Columns[2].Width + list.Columns[3].Width;
-        list.Columns[0].Width = Math.Max(100, list.ClientSize.Width - others - SystemInformation.VerticalScrollBarWidth);
+        list.Columns[0].Width = Math.Max(80, list.ClientSize.Width - others - SystemInformation.VerticalScrollBarWidth);
     }
 
     private static void AddFileColumns(ListView list)
     {
         list.Columns.Add("Name", 200);
         list.Columns.Add("Type", 55);
-        list.Columns.Add("Size", 75);
-        list.Columns.Add("Modified", 125);
+        list.Columns.Add("Size", 70);
+        list.Columns.Add("Modified", 120);
     }
 
     // One side of the Deck Manager: the title and path row above, the quick locations beside the list.
     private static TableLayoutPanel FilePane(string title, ListBox quickLocations, TextBox pathBox, Button up, Button refresh, ListView list)
     {
         TableLayoutPanel pane = new() { Dock = DockStyle.Fill, ColumnCount = 2, Margin = new Padding(4), BackColor = Color.White, Padding = new Padding(8) };
-        pane.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 30));
-        pane.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 70));
+        pane.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 130));
+        pane.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100));
         pane.RowStyles.Add(new RowStyle(SizeType.AutoSize));
         pane.RowStyles.Add(new RowStyle(SizeType.Percent, 100));
         AddSpanning(pane, LabelledRow(Title(title), pathBox, up, refresh), 0);
@@ -255,8 +263,9 @@ internal sealed partial class MainForm
         return row;
     }
 
+    // Anchored rather than docked: Mono's AutoScroll (the Quick Copy tab) leaves docked children out of the scroll area.
     private static TableLayoutPanel Card(int columns) =>
-        new() { Dock = DockStyle.Fill, AutoSize = true, ColumnCount = columns, BackColor = Color.White, Padding = new Padding(14, 10, 14, 10), Margin = new Padding(3) };
+        new() { Anchor = AnchorStyles.Top | AnchorStyles.Left | AnchorStyles.Right, AutoSize = true, ColumnCount = columns, BackColor = Color.White, Padding = new Padding(14, 10, 14, 10), Margin = new Padding(3) };
 
     private static FlowLayoutPanel Row(params Control[] controls)
     {
