@@ -29,6 +29,10 @@ internal sealed class Harness : IDisposable
         using var ready = new ManualResetEventSlim();
         thread = new Thread(() =>
         {
+            // Mono posts every await's continuation through one static control, made on the first UI thread: make it on this one.
+            var invoker = new Control();
+            invoker.CreateControl();
+            typeof(WindowsFormsSynchronizationContext).GetField("invoke_control", BindingFlags.Static | BindingFlags.NonPublic)?.SetValue(null, invoker);
             Form = new MainForm();
             var timer = new System.Windows.Forms.Timer { Interval = 100 };
             timer.Tick += (_, _) => AnswerOpenDialogs();

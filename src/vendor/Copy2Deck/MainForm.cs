@@ -122,7 +122,7 @@ namespace Copy2Deck;
                     using var stream = file.OpenRead();
                     long baseNetwork = networkCompleted;
                     sftp.UploadFile(stream, remotePath, true, uploaded => {
-                        token.ThrowIfCancellationRequested();
+                        if (token.IsCancellationRequested) return;
                         long done = completed + (long)uploaded;
                         long network = baseNetwork + (long)uploaded;
                         long now=Environment.TickCount64;
@@ -279,7 +279,7 @@ namespace Copy2Deck;
                 using var stream=file.OpenRead();long baseTotal,baseNetwork;lock(work.Gate){baseTotal=work.Completed;baseNetwork=work.NetworkCompleted;}
                 sftp.UploadFile(stream,remotePath,true,uploaded=>
                 {
-                    token.ThrowIfCancellationRequested();
+                    if(token.IsCancellationRequested)return;
                     long done=baseTotal+(long)uploaded,network=baseNetwork+(long)uploaded;
                     long now=Environment.TickCount64;
                     if(done>=totalBytes||now-Interlocked.Read(ref lastProgressUiTick)>=150)
