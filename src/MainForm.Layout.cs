@@ -213,7 +213,7 @@ internal sealed partial class MainForm
     private static TableLayoutPanel FilePane(string title, ListBox quickLocations, TextBox pathBox, Button up, Button refresh, ListView list)
     {
         TableLayoutPanel pane = new() { Dock = DockStyle.Fill, ColumnCount = 2, Margin = new Padding(4), BackColor = Color.White, Padding = new Padding(8) };
-        pane.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 130));
+        pane.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 185));
         pane.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100));
         pane.RowStyles.Add(new RowStyle(SizeType.AutoSize));
         pane.RowStyles.Add(new RowStyle(SizeType.Percent, 100));
