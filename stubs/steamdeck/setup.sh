@@ -42,6 +42,6 @@ head -c 50000 /dev/urandom > "$card/Emulation/roms/gba/game.gba"
 chown -R deck:deck "$home" /run/media
 
 pid=$(cat /run/copy2deck-steamdeck-sshd.pid 2>/dev/null || true)
-if [ -z "$pid" ] || ! kill -0 "$pid" 2>/dev/null; then
+if [ -z "$pid" ] || ! grep -q sshd "/proc/$pid/cmdline" 2>/dev/null; then
     /usr/sbin/sshd -f "$here/sshd_config"
 fi
