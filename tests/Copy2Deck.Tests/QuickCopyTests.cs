@@ -85,24 +85,28 @@ public sealed class QuickCopyTests
     }
 
     [Fact]
-    public void CancelStopsARunningCopy()
+    public void CancelStopsTheFileThatIsUploading()
     {
         using var harness = new Harness();
         harness.Connect();
-        string deck = harness.DeckFolder("qc-cancel"), local = harness.LocalFolder("Many");
-        for (int i = 0; i < 4; i++)
-            File.WriteAllBytes(Path.Combine(local, $"f{i}.bin"), new byte[32 << 20]);
+        string deck = harness.DeckFolder("qc-cancel"), local = Path.Combine(harness.LocalFolder("Big"), "big.bin");
+        using (var file = File.Create(local)) file.SetLength(400L << 20);
         var copy = Task.Run(() => Copy(harness, local, deck));
-        string arrived = Path.Combine(deck, "Many");
-        Assert.True(SpinWait.SpinUntil(() => Directory.Exists(arrived) && Directory.GetFiles(arrived).Any(f => new FileInfo(f).Length > 0), 60000));
+        string arrived = Path.Combine(deck, "big.bin");
+        Assert.True(SpinWait.SpinUntil(() => File.Exists(arrived) && new FileInfo(arrived).Length > 0, 60000));
         harness.Ui(() =>
         {
             harness.Field<TabControl>("mainTabs").SelectedIndex = 1;
             harness.Field<Button>("cancelButton").PerformClick();
         });
 
-        Assert.Contains("Transfer cancelled by user.", copy.Result);
-        Assert.True(Directory.GetFiles(arrived).Length < 4);
+        string log = copy.Result;
+        Thread.Sleep(1000);
+        Assert.Contains("Transfer cancelled by user.", log);
+        Assert.DoesNotContain("Transfer completed", log);
+        Assert.DoesNotContain(harness.Messages, m => m.StartsWith("Copy complete:"));
+        Assert.Equal("Copy cancelled", harness.Ui(() => harness.Field<Label>("progressLabel").Text));
+        Assert.True(new FileInfo(arrived).Length < new FileInfo(local).Length);
     }
 
     [Fact]

@@ -120,6 +120,7 @@ namespace Copy2Deck;
                     if (!sftp.IsConnected) sftp.Connect();
                     Log($"Uploading{(attempt > 1 ? $" (attempt {attempt}/3)" : "")}: {file.FullName} -> {remotePath} ({FormatBytes(file.Length)})");
                     using var stream = file.OpenRead();
+                    using var stopOnCancel = token.Register(stream.Dispose);
                     long baseNetwork = networkCompleted;
                     sftp.UploadFile(stream, remotePath, true, uploaded => {
                         if (token.IsCancellationRequested) return;
@@ -136,6 +137,7 @@ namespace Copy2Deck;
                     success = true;
                 }
                 catch (OperationCanceledException) { throw; }
+                catch (Exception) when (token.IsCancellationRequested) { throw new OperationCanceledException(token); }
                 catch (Exception ex)
                 {
                     LogException($"Attempt {attempt}/3 failed for {remotePath}", ex);
@@ -276,7 +278,7 @@ namespace Copy2Deck;
             {
                 token.ThrowIfCancellationRequested();if(!sftp.IsConnected)sftp.Connect();
                 lock(work.Gate)Log($"[channel {ch}] Uploading{(attempt>1?$" (attempt {attempt}/3)":"")}: {file.FullName} -> {remotePath} ({FormatBytes(file.Length)})");
-                using var stream=file.OpenRead();long baseTotal,baseNetwork;lock(work.Gate){baseTotal=work.Completed;baseNetwork=work.NetworkCompleted;}
+                using var stream=file.OpenRead();using var stopOnCancel=token.Register(stream.Dispose);long baseTotal,baseNetwork;lock(work.Gate){baseTotal=work.Completed;baseNetwork=work.NetworkCompleted;}
                 sftp.UploadFile(stream,remotePath,true,uploaded=>
                 {
                     if(token.IsCancellationRequested)return;
@@ -292,6 +294,7 @@ namespace Copy2Deck;
                 sftp.SetLastWriteTimeUtc(remotePath,file.LastWriteTimeUtc);VerifyFile(sftp,file,remotePath,verification,token);success=true;
             }
             catch(OperationCanceledException){throw;}
+            catch(Exception)when(token.IsCancellationRequested){throw new OperationCanceledException(token);}
             catch(Exception ex){LogException($"[channel {ch}] Attempt {attempt}/3 failed for {remotePath}",ex);
                 if(attempt<3){ token.WaitHandle.WaitOne(TimeSpan.FromSeconds(attempt));token.ThrowIfCancellationRequested();}}
         }
