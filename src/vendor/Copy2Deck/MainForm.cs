@@ -278,7 +278,8 @@ namespace Copy2Deck;
             {
                 token.ThrowIfCancellationRequested();if(!sftp.IsConnected)sftp.Connect();
                 lock(work.Gate)Log($"[channel {ch}] Uploading{(attempt>1?$" (attempt {attempt}/3)":"")}: {file.FullName} -> {remotePath} ({FormatBytes(file.Length)})");
-                using var stream=file.OpenRead();using var stopOnCancel=token.Register(stream.Dispose);long baseTotal,baseNetwork;lock(work.Gate){baseTotal=work.Completed;baseNetwork=work.NetworkCompleted;}
+                using var stream=file.OpenRead();long baseTotal,baseNetwork;lock(work.Gate){baseTotal=work.Completed;baseNetwork=work.NetworkCompleted;}
+                using var stopOnCancel=token.Register(stream.Dispose);
                 sftp.UploadFile(stream,remotePath,true,uploaded=>
                 {
                     if(token.IsCancellationRequested)return;
