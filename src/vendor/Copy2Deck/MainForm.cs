@@ -338,6 +338,7 @@ namespace Copy2Deck;
     }
     void UpdateProgress(long done, long total, long networkBytes, TimeSpan elapsed, int filesDone, int totalFiles, string fileName)
     {
+        if(transferCancellation?.IsCancellationRequested!=false)return;
         // Clamp to 100% and avoid dividing by zero for empty transfers.
         double percent=total<=0?1:Math.Min(1,(double)done/total);
         progress.Value=managerProgress.Value=Math.Clamp((int)(percent*1000),0,1000);
