@@ -281,10 +281,12 @@ internal sealed partial class MainForm : Form
                 return;
             }
             Log("Downloading: " + entry.Path + " -> " + destination);
-            using var output = File.Create(destination);
-            sftp.DownloadFile(entry.Path, output);
-            output.Flush();
-            try { File.SetLastWriteTime(destination, entry.Modified); } catch { }
+            using (var output = File.Create(destination))
+            {
+                sftp.DownloadFile(entry.Path, output);
+                output.Flush();
+            }
+            try { File.SetLastWriteTime(destination, entry.Modified); } catch (Exception ex) { LogException("Could not keep the modified time of " + destination, ex); }
             return;
         }
         if (File.Exists(destination))
@@ -467,8 +469,8 @@ internal sealed partial class MainForm : Form
         {
             var status = client!.GetStatus(location.Path);
             return (location.Name,
-                (long)Math.Min((decimal)status.FileSystemBlockSize * status.AvailableBlocks, long.MaxValue),
-                (long)Math.Min((decimal)status.FileSystemBlockSize * status.TotalBlocks, long.MaxValue));
+                (long)Math.Min((decimal)status.BlockSize * status.AvailableBlocks, long.MaxValue),
+                (long)Math.Min((decimal)status.BlockSize * status.TotalBlocks, long.MaxValue));
         }
         catch { return (location.Name, -1L, -1L); }
     }

@@ -240,8 +240,8 @@ internal sealed partial class MainForm
         try
         {
             var status = sftp.GetStatus(home);
-            long available = (long)Math.Min((decimal)status.FileSystemBlockSize * status.AvailableBlocks, long.MaxValue);
-            long total = (long)Math.Min((decimal)status.FileSystemBlockSize * status.TotalBlocks, long.MaxValue);
+            long available = (long)Math.Min((decimal)status.BlockSize * status.AvailableBlocks, long.MaxValue);
+            long total = (long)Math.Min((decimal)status.BlockSize * status.TotalBlocks, long.MaxValue);
             report.AppendLine($"✓ 5. Free space in {home}: {FormatBytes(available)} of {FormatBytes(total)}.");
         }
         catch (Exception ex) { return Fail(5, $"The free space in {home} could not be read: {FriendlyError(ex)}", ex); }

@@ -42,7 +42,7 @@ internal static class SteamShortcutLibrary
             throw new InvalidOperationException("No Steam user profile was found. Sign in to Steam on this Deck once, then try again.");
         var user = users.OrderByDescending(x => x.Modified).First();
         var path = ShortcutPath(user.Path);
-        var root = SafeExists(client, path) ? Read(client, path) : new KvValue(0, "shortcuts", new List<KvValue>());
+        var root = client.Exists(path) ? Read(client, path) : new KvValue(0, "shortcuts", new List<KvValue>());
         var shortcuts = Children(root);
         var exe = Quote(executable);
         if (shortcuts.Where(x => x.Type == 0).Any(x => string.Equals(Unquote(StringValue(Children(x), "exe")), executable, StringComparison.OrdinalIgnoreCase)))
@@ -83,7 +83,7 @@ internal static class SteamShortcutLibrary
         if (!SafeExists(client, path)) throw new FileNotFoundException("This Steam user's shortcut library was not found.", path);
         var root = Read(client, path);
         var shortcuts = Children(root);
-        var match = shortcuts.FirstOrDefault(x => x.Type == 0 && (IntValue(Children(x), "appid") == unchecked((int)game.AppId) ||
+        var match = shortcuts.FirstOrDefault(x => x.Type == 0 && (game.AppId != 0 && IntValue(Children(x), "appid") == unchecked((int)game.AppId) ||
             StringValue(Children(x), "appname").Equals(game.Name, StringComparison.Ordinal) &&
             Unquote(StringValue(Children(x), "exe")).Equals(game.Executable, StringComparison.OrdinalIgnoreCase)))
             ?? throw new InvalidOperationException("The selected shortcut is no longer present in Steam. Scan the list again.");

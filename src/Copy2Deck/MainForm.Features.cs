@@ -69,6 +69,7 @@ internal sealed partial class MainForm
             var item = sftp.GetAttributes(path);
             if (!item.IsDirectory)
             {
+                if (relative.Length == 0) relative = Path.GetFileName(path);
                 if (MatchesBackupFilters(relative, profile)) { files++; bytes += item.Size; }
                 return;
             }
@@ -90,6 +91,7 @@ internal sealed partial class MainForm
             var item = sftp.GetAttributes(source);
             if (!item.IsDirectory)
             {
+                if (relative.Length == 0) relative = sourceName;
                 if (!MatchesBackupFilters(relative, profile)) return;
                 var folder = Path.GetDirectoryName(destination);
                 if (!string.IsNullOrEmpty(folder)) Directory.CreateDirectory(folder);
@@ -101,7 +103,7 @@ internal sealed partial class MainForm
                 {
                     if (backupCancellation?.IsCancellationRequested == true) throw new OperationCanceledException();
                     output.Write(buffer, 0, read); completed += read;
-                    ReportBackup(completed, stats.Bytes, Path.Combine(relative, source));
+                    ReportBackup(completed, stats.Bytes, relative);
                 }
                 if (profile.VerifySizes && output.Length != item.Size) throw new IOException($"Verification failed for {relative}");
                 return;

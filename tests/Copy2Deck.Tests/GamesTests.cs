@@ -117,6 +117,17 @@ public sealed class GamesTests
     });
 
     [Fact]
+    public void RemoveTakesTheChosenShortcutWhenTwoHaveNoAppId() => WithShortcuts(h =>
+    {
+        static byte[] Entry(string index, string name) => [0, .. Encoding.UTF8.GetBytes($"{index}\0\u0001appname\0{name}\0\u0001exe\0\"/home/deck/{name}.sh\"\0"), 8];
+        File.WriteAllBytes(Vdf, [0, .. Encoding.UTF8.GetBytes("shortcuts\0"), .. Entry("0", "Alpha"), .. Entry("1", "Beta"), 8, 8]);
+        h.Call("RefreshNonSteamGamesAsync");
+        Select(h, "nonSteamGamesList", "Beta");
+        h.Call("RemoveSelectedNonSteamGameAsync");
+        Assert.Equal("Alpha|/home/deck/Alpha.sh|12345678|0", Assert.Single(Rows(h, "nonSteamGamesList")));
+    });
+
+    [Fact]
     public void AddingTheSameFileAgainIsRefusedAndLeavesShortcutsAlone() => WithShortcuts(h =>
     {
         string exe = h.DeckFolder("games-dup") + "/game.sh";

@@ -73,12 +73,12 @@ namespace Copy2Deck;
         try
         {
             var status = await Task.Run(() => sftp.GetStatus(destination), token);
-            decimal available = (decimal)status.FileSystemBlockSize * status.AvailableBlocks;
+            decimal available = (decimal)status.BlockSize * status.AvailableBlocks;
             Log($"Space check: {FormatBytes((long)Math.Min(available, long.MaxValue))} available; transfer size {FormatBytes(requiredBytes)}.");
             if (requiredBytes > available) throw new IOException($"The selected Steam Deck storage has only {FormatBytes((long)available)} available, but this transfer may require {FormatBytes(requiredBytes)}.");
             if (requiredBytes > available * 0.9m && MessageBox.Show($"This transfer may use most of the available storage.\n\nAvailable: {FormatBytes((long)available)}\nTransfer: {FormatBytes(requiredBytes)}\n\nContinue?", "Low Steam Deck storage", MessageBoxButtons.YesNo, MessageBoxIcon.Warning) != DialogResult.Yes) throw new OperationCanceledException(token);
         }
-        catch (SshException ex)
+        catch (Exception ex) when (ex is SshException or NotSupportedException)
         {
             // Space information is an extra kind of SFTP response; continuing is safer
             // than blocking the whole transfer on one small protocol check.
@@ -183,8 +183,8 @@ namespace Copy2Deck;
             work.Pending.Enqueue((file,remotePath));
         }
         if(work.Pending.IsEmpty){BeginInvoke(()=>UpdateProgress(totalBytes,totalBytes,0,TimeSpan.Zero,0,0,"High-speed dialogs complete"));return new TransferResult(0,work.Skipped,[]);}
-        string host=hostBox.Text.Trim(),username=userBox.Text.Trim(),password=passwordBox.Text;
-        int port=(int)portBox.Value;
+        string host=coordinator.ConnectionInfo.Host,username=coordinator.ConnectionInfo.Username,password=(string)Invoke(()=>passwordBox.Text);
+        int port=coordinator.ConnectionInfo.Port;
         var identities=LoadTrustedHosts();
         string fingerprintKey=$"{host.ToLowerInvariant()}:{port}";
         if(!identities.TryGetValue(fingerprintKey,out string? trustedFingerprint))
@@ -319,6 +319,7 @@ namespace Copy2Deck;
         var remote = sftp.GetAttributes(remotePath);
         if (policy == ConflictPolicy.Smart) return remote.Size != local.Length || Math.Abs((remote.LastWriteTimeUtc - local.LastWriteTimeUtc).TotalSeconds) > 2;
         var answer = DialogResult.No; Invoke(() => answer = MessageBox.Show($"The Steam Deck already has:\n{remotePath}\n\nOverwrite it?", "File already exists", MessageBoxButtons.YesNoCancel, MessageBoxIcon.Question));
+        if (answer == DialogResult.Cancel) { transferCancellation?.Cancel(); throw new OperationCanceledException(); }
         return answer == DialogResult.Yes;
     }
  static void VerifyFile(SftpClient sftp, FileInfo local, string remotePath, VerificationMode mode, CancellationToken token)
@@ -361,7 +362,7 @@ namespace Copy2Deck;
         string path = NormalizeRemote(requestedPath);SetManagerBusy(true,"Loading " + path + "…");
         try
         {
-            var result=await Task.Run(()=>{var list=DeckManager.List(client,path);var info=client.GetStatus(path);return (list,(long)(info.FileSystemBlockSize*info.AvailableBlocks),(long)(info.FileSystemBlockSize*info.TotalBlocks));});
+            var result=await Task.Run(()=>{var list=DeckManager.List(client,path);var info=DiskInformation.TryGet(client,path,out var disk)?disk:null;return (list,info?.FreeBytes??-1L,info?.TotalBytes??-1L);});
             var entries = result.list;managerList.BeginUpdate();managerList.Items.Clear();
             foreach (var entry in entries)
             {
