@@ -2,7 +2,6 @@ namespace Copy2Deck;
 
 using System.Diagnostics;
 using System.IO.Compression;
-using System.Net.Sockets;
 using Renci.SshNet;
 using System.Text.RegularExpressions;
 

@@ -1,12 +1,5 @@
-using Microsoft.Win32;
 using Renci.SshNet;
-using System.IO.Compression;
-using System.Collections.Concurrent;
-using System.Drawing;
-using System.Drawing.Drawing2D;
 using System.Text;
-using System.Text.Json;
-using WinFormsControl = System.Windows.Forms.Control;
 using Keys = System.Windows.Forms.Keys;
 
 namespace Copy2Deck;
@@ -124,7 +117,7 @@ internal sealed partial class MainForm : Form
     private void OnLocalQuickLocationChanged(object? __, EventArgs _)
     {
         if (localQuickLocations.SelectedItem is QuickLocation location
-            && System.IO.Directory.Exists(location.Path))
+            && Directory.Exists(location.Path))
             LoadLocalDirectory(location.Path);
     }
 
@@ -477,5 +470,5 @@ internal sealed partial class MainForm : Form
 
     private sealed record TransferResult(int Uploaded, int Skipped, List<string> Failed);
 
-    private sealed partial record BackupStats(long Files, long Folders, long Bytes);
+    private sealed record BackupStats(long Files, long Folders, long Bytes);
 }

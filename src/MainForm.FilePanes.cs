@@ -1,9 +1,4 @@
-using System.Buffers;
-using System.IO.Compression;
-using System.Security.Cryptography;
-using System.Text.Json;
 using Microsoft.VisualBasic.FileIO;
-using Renci.SshNet;
 
 namespace Copy2Deck;
 

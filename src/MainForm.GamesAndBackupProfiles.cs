@@ -1,23 +1,6 @@
-using System;
-using System.Collections.Generic;
-using System.Linq;
-using System.Threading;
-using System.Threading.Tasks;
-using System.Collections.Concurrent;
-using System.IO;
-using System.IO.Compression;
-using System.Net.NetworkInformation;
-using System.Net.Sockets;
-using System.Security.Cryptography;
 using System.Text.Json;
-using System.Threading.Channels;
-using System.Windows.Forms;
-using Microsoft.Win32;
+using System.IO.Compression;
 using Renci.SshNet;
-using Renci.SshNet.Common;
-using Renci.SshNet.Sftp;
-using System.Runtime.CompilerServices;
-using System.Runtime.InteropServices;
 
 namespace Copy2Deck;
 
@@ -425,7 +408,7 @@ internal sealed partial class MainForm : Form
                 string zip = working + ".zip";
                 await Task.Run(() =>
                 {
-                    System.IO.Compression.ZipFile.CreateFromDirectory(working, zip, System.IO.Compression.CompressionLevel.Optimal, false);
+                    ZipFile.CreateFromDirectory(working, zip, CompressionLevel.Optimal, false);
                 });
                 Directory.Delete(working, true);
                 Log("Created backup archive: " + zip);

@@ -1,13 +1,5 @@
 using System.Collections.Concurrent;
 using System.Diagnostics;
-using System.Drawing;
-using System.IO.Compression;
-using System.Runtime.InteropServices;
-using System.Net.Sockets;
-using System.Text.Json;
-using Microsoft.VisualBasic;
-using Renci.SshNet;
-using Renci.SshNet.Common;
 
 namespace Copy2Deck;
 

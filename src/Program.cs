@@ -1,9 +1,4 @@
-using System.IO.Compression;
-using System.Text.Json;
-using System.Windows.Forms;
 using Renci.SshNet;
-using Renci.SshNet.Common;
-using Renci.SshNet.Sftp;
 
 namespace Copy2Deck;
 
