@@ -262,13 +262,13 @@ internal sealed partial class MainForm
                 var categoryResults = categories.Select(x => (x.Name, x.Path, Size: categorySizes.GetValueOrDefault(x.Path))).OrderByDescending(x => x.Size).ToList();
                 var volumes = locations
                     .Where(x => x.Name == "Home" || x.Name.StartsWith("Storage:", StringComparison.OrdinalIgnoreCase))
-                    .Select(x => DiskInformation.TryGet(client, x.Path, out var d) ? (x.Name, d.FreeBytes, d.TotalBytes) : (x.Name, -1L, -1L))
-                    .Where(x => x.Item2 >= 0).ToList();
+                    .Select(x => DiskInformation.TryGet(client, x.Path, out var d) ? (x.Name, Free: d.FreeBytes, Total: d.TotalBytes) : (x.Name, Free: -1L, Total: -1L))
+                    .Where(x => x.Free >= 0).ToList();
                 return (categoryResults, volumes);
             });
 
             var report = new System.Text.StringBuilder("STORAGE\n\n");
-            foreach (var volume in result.volumes) report.AppendLine($"{volume.Item1}: {FormatBytes(volume.Item2)} free of {FormatBytes(volume.Item3)}");
+            foreach (var volume in result.volumes) report.AppendLine($"{volume.Name}: {FormatBytes(volume.Free)} free of {FormatBytes(volume.Total)}");
             report.AppendLine("\nLARGEST CATEGORIES\n");
             foreach (var item in result.categoryResults) report.AppendLine($"{item.Name}: {FormatBytes(item.Size)}");
 

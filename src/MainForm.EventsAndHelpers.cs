@@ -241,7 +241,7 @@ internal sealed partial class MainForm : Form
     {
         if (client?.IsConnected != true || !Directory.Exists(destination))
             return;
-        int conflictMode = conflictBox.SelectedIndex;
+        var conflictMode = (ConflictPolicy)conflictBox.SelectedIndex;
         SetManagerBusy(true, $"Downloading {entries.Length:N0} item(s)…");
         try
         {
@@ -261,7 +261,7 @@ internal sealed partial class MainForm : Form
         finally { SetManagerBusy(false); }
     }
 
-    private void DownloadRemoteEntry(SftpClient sftp, RemoteEntry entry, string localParent, int conflictMode)
+    private void DownloadRemoteEntry(SftpClient sftp, RemoteEntry entry, string localParent, ConflictPolicy conflictMode)
     {
         string destination = Path.Combine(localParent, SanitizeLocalName(entry.Name));
         if (!entry.IsDirectory)
@@ -289,12 +289,12 @@ internal sealed partial class MainForm : Form
             DownloadRemoteEntry(sftp, new RemoteEntry(child.Name, child.FullName, child.IsDirectory && !child.IsSymbolicLink, child.Length, child.LastWriteTime), destination, conflictMode);
     }
 
-    private bool ShouldOverwriteLocalFile(string localPath, RemoteEntry remote, int conflictMode)
+    private bool ShouldOverwriteLocalFile(string localPath, RemoteEntry remote, ConflictPolicy conflictMode)
     {
-        if (conflictMode == 1) return true;
-        if (conflictMode == 2) return false;
+        if (conflictMode == ConflictPolicy.OverwriteAll) return true;
+        if (conflictMode == ConflictPolicy.SkipAll) return false;
         var local = new FileInfo(localPath);
-        if (conflictMode == 0)
+        if (conflictMode == ConflictPolicy.Smart)
             return local.Length != remote.Size || Math.Abs((local.LastWriteTime - remote.Modified).TotalSeconds) > 2;
         bool overwrite = false;
         Invoke(new Func<bool>(() => { overwrite = MessageBox.Show($"Replace {localPath}?", "File already exists", MessageBoxButtons.YesNo, MessageBoxIcon.Question) == DialogResult.Yes; return overwrite; }));

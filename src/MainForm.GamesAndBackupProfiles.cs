@@ -16,10 +16,9 @@ internal sealed partial class MainForm : Form
             games = games.Where(x => x.Name.Contains(query, StringComparison.OrdinalIgnoreCase)
                 || x.Executable.Contains(query, StringComparison.OrdinalIgnoreCase));
 
-        var sorted = games.ToList();
         nonSteamGamesList.BeginUpdate();
         nonSteamGamesList.Items.Clear();
-        foreach (NonSteamGame game in sorted)
+        foreach (NonSteamGame game in games)
         {
             var item = new ListViewItem(game.Name) { Tag = game };
             item.SubItems.Add(game.Executable);
@@ -130,10 +129,9 @@ internal sealed partial class MainForm : Form
             games = games.Where(x => x.Name.Contains(query, StringComparison.OrdinalIgnoreCase)
                 || x.AppId.Contains(query, StringComparison.OrdinalIgnoreCase));
 
-        var all = games.ToList();
         gamesList.BeginUpdate();
         gamesList.Items.Clear();
-        foreach (SteamGame game in all)
+        foreach (SteamGame game in games)
         {
             var item = new ListViewItem(game.Name) { Tag = game };
             item.SubItems.Add(game.AppId);
@@ -186,17 +184,17 @@ internal sealed partial class MainForm : Form
         gamesStatus.Text = "Calculating storage used by " + game.Name + "…";
         try
         {
-            var paths = new[]
+            var paths = new (string Name, string Path)[]
             {
                 ("Game files", game.InstallPath),
                 ("Compatdata", game.CompatdataPath),
                 ("Shader cache", game.ShaderPath),
                 ("Workshop", game.WorkshopPath)
             };
-            var sizes = await Task.Run(() => paths.Select(x => (x.Item1, GetRemoteSize(client, x.Item2))).ToList());
-            long total = sizes.Sum(x => x.Item2);
+            var sizes = await Task.Run(() => paths.Select(x => (x.Name, Size: GetRemoteSize(client, x.Path))).ToList());
+            long total = sizes.Sum(x => x.Size);
             gamesStatus.Text = game.Name + ": " + FormatBytes(total) + " total";
-            MessageBox.Show(string.Join("\n", sizes.Select(x => $"{x.Item1}: {FormatBytes(x.Item2)}"))
+            MessageBox.Show(string.Join("\n", sizes.Select(x => $"{x.Name}: {FormatBytes(x.Size)}"))
                 + "\n\nTotal: " + FormatBytes(total), "Storage used by " + game.Name, MessageBoxButtons.OK, MessageBoxIcon.Information);
         }
         catch (Exception ex)

@@ -189,11 +189,11 @@ namespace Copy2Deck;
         var createdDirectories=new HashSet<string>(StringComparer.Ordinal){remoteRoot};
         // Files have already created their ancestors. Do not issue one remote mkdir for every
         // parent in a large directory tree; structure-only folders still use the create-on-demand path.
-        var filedDirectories=new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+        var directoriesWithFiles=new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         foreach(var file in files) {
             var directory=file.Directory;
             while(directory!=null&&directory.FullName.StartsWith(localRoot,StringComparison.OrdinalIgnoreCase)) {
-                filedDirectories.Add(directory.FullName);
+                directoriesWithFiles.Add(directory.FullName);
                 if(string.Equals(directory.FullName,localRoot,StringComparison.OrdinalIgnoreCase))break;
                 directory=directory.Parent;
             }
@@ -202,7 +202,7 @@ namespace Copy2Deck;
         {
             token.ThrowIfCancellationRequested();
             string directoryPath=CombineRemote(remoteRoot,Path.GetRelativePath(localRoot,directory));
-            if(filedDirectories.Contains(directory))continue;
+            if(directoriesWithFiles.Contains(directory))continue;
             EnsureRemoteDirectoryCached(coordinator,directoryPath,remoteRoot,createdDirectories,token);
             emptyCreated++;
         }
@@ -240,7 +240,7 @@ namespace Copy2Deck;
                 token.ThrowIfCancellationRequested();
                 RunParallelUploadOnce(channelNumber,sftp,item,localRoot,remoteRoot,createdDirectories,conflictPolicy,verification,work,totalBytes,fileCount,timer,token);}
     }
-    void RunParallelUploadOnce(int ch,SftpClient sftp,(FileInfo File,string RemotePath)item,string localRoot,string remoteRoot,HashSet<string> createdDirectories,ConflictPolicy conflictPolicy,VerificationMode verification,Work work,long totalBytes,int fileCount,Stopwatch timer,CancellationToken token)
+    void RunParallelUploadOnce(int channelNumber,SftpClient sftp,(FileInfo File,string RemotePath)item,string localRoot,string remoteRoot,HashSet<string> createdDirectories,ConflictPolicy conflictPolicy,VerificationMode verification,Work work,long totalBytes,int fileCount,Stopwatch timer,CancellationToken token)
     {
         var file=item.File;var remotePath=item.RemotePath;
         string parent=remotePath[..remotePath.LastIndexOf('/')];
@@ -266,7 +266,7 @@ namespace Copy2Deck;
             try
             {
                 token.ThrowIfCancellationRequested();if(!sftp.IsConnected)sftp.Connect();
-                lock(work.Gate)Log($"[channel {ch}] Uploading{(attempt>1?$" (attempt {attempt}/3)":"")}: {file.FullName} -> {remotePath} ({FormatBytes(file.Length)})");
+                lock(work.Gate)Log($"[channel {channelNumber}] Uploading{(attempt>1?$" (attempt {attempt}/3)":"")}: {file.FullName} -> {remotePath} ({FormatBytes(file.Length)})");
                 using var stream=file.OpenRead();long baseTotal,baseNetwork;lock(work.Gate){baseTotal=work.Completed;baseNetwork=work.NetworkCompleted;}
                 using var stopOnCancel=token.Register(stream.Dispose);
                 sftp.UploadFile(stream,remotePath,true,uploaded=>
@@ -285,7 +285,7 @@ namespace Copy2Deck;
             }
             catch(OperationCanceledException){throw;}
             catch(Exception)when(token.IsCancellationRequested){throw new OperationCanceledException(token);}
-            catch(Exception ex){LogException($"[channel {ch}] Attempt {attempt}/3 failed for {remotePath}",ex);
+            catch(Exception ex){LogException($"[channel {channelNumber}] Attempt {attempt}/3 failed for {remotePath}",ex);
                 if(attempt<3){ token.WaitHandle.WaitOne(TimeSpan.FromSeconds(attempt));token.ThrowIfCancellationRequested();}}
         }
         int progressFile;
@@ -299,7 +299,7 @@ namespace Copy2Deck;
             progressBytes=work.Completed;
             progressNetwork=work.NetworkCompleted;
         }
-        if(success)Log($"[channel {ch}] Uploaded and verified: {remotePath}");else Log($"[channel {ch}] FAILED after three attempts: {file.FullName} -> {remotePath}");
+        if(success)Log($"[channel {channelNumber}] Uploaded and verified: {remotePath}");else Log($"[channel {channelNumber}] FAILED after three attempts: {file.FullName} -> {remotePath}");
         BeginInvoke(()=>UpdateProgress(progressBytes,totalBytes,progressNetwork,timer.Elapsed,progressFile,fileCount,file.Name));}
  bool ShouldUpload(SftpClient sftp, FileInfo local, string remotePath, ConflictPolicy policy)
     {
@@ -351,7 +351,7 @@ namespace Copy2Deck;
         string path = NormalizeRemote(requestedPath);SetManagerBusy(true,"Loading " + path + "…");
         try
         {
-            var result=await Task.Run(()=>{var list=DeckManager.List(client,path);var info=DiskInformation.TryGet(client,path,out var disk)?disk:null;return (list,info?.FreeBytes??-1L,info?.TotalBytes??-1L);});
+            var result=await Task.Run(()=>{var list=DeckManager.List(client,path);var info=DiskInformation.TryGet(client,path,out var disk)?disk:null;return (list,free:info?.FreeBytes??-1L,total:info?.TotalBytes??-1L);});
             var entries = result.list;managerList.BeginUpdate();managerList.Items.Clear();
             foreach (var entry in entries)
             {
@@ -362,7 +362,7 @@ namespace Copy2Deck;
                 managerList.Items.Add(item);
             }
             managerList.EndUpdate(); managerPathBox.Text = path;
-            managerStatus.Text=result.Item2>=0?$"{entries.Count:N0} items  •  {FormatBytes(result.Item2)} free of {FormatBytes(result.Item3)}  •  {path}":$"{entries.Count:N0} items in {path}";Log($"Deck Manager listed {path} ({entries.Count:N0} items).");
+            managerStatus.Text=result.free>=0?$"{entries.Count:N0} items  •  {FormatBytes(result.free)} free of {FormatBytes(result.total)}  •  {path}":$"{entries.Count:N0} items in {path}";Log($"Deck Manager listed {path} ({entries.Count:N0} items).");
         }
         catch (Exception ex) { LogException("Deck Manager could not open " + path, ex); MessageBox.Show(FriendlyError(ex), "Could not open folder", MessageBoxButtons.OK, MessageBoxIcon.Error); }
         finally { SetManagerBusy(false, null); }
