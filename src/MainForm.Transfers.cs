@@ -3,9 +3,10 @@ using System.Diagnostics;
 using Renci.SshNet;
 using Renci.SshNet.Common;
 namespace Copy2Deck;
- internal sealed partial class MainForm : Form
+
+internal sealed partial class MainForm : Form
 {
- async Task StartTransferAsync()
+    async Task StartTransferAsync()
     {
         if (client?.IsConnected != true) { MessageBox.Show("Connect to the Steam Deck first.", Text); return; }
         bool isFile = File.Exists(localBox.Text);
@@ -19,7 +20,8 @@ namespace Copy2Deck;
         progressLabel.Text = managerStatus.Text = "Scanning selected items…";
         try
         {
-            var prepared = await Task.Run(() => {
+            var prepared = await Task.Run(() =>
+            {
                 string localRoot = isFile ? Path.GetDirectoryName(selectedPath)! : selectedPath;
                 string itemName = Path.GetFileName(selectedPath.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar));
                 string remoteRoot = isFile ? destination : (destination == "/" ? "/" + itemName : destination + "/" + itemName);
@@ -35,7 +37,7 @@ namespace Copy2Deck;
             var conflictPolicy = (ConflictPolicy)conflictBox.SelectedIndex;
             var verification = (VerificationMode)verificationBox.SelectedIndex;
             // High-speed mode is used only for larger batches and never when each overwrite must be confirmed.
-            bool useParallel = files.Count >= 8 && totalBytes >= 8L*1024*1024 && conflictPolicy != ConflictPolicy.Ask;
+            bool useParallel = files.Count >= 8 && totalBytes >= 8L * 1024 * 1024 && conflictPolicy != ConflictPolicy.Ask;
             if (useParallel) progressLabel.Text = managerStatus.Text = "High-speed mode — preparing parallel transfer channels…";
             using var sleepInhibitor = await TryStartSleepInhibitorAsync(transferCancellation.Token);
             var result = await Task.Run(() => useParallel ? UploadTreeParallel(client!, localRoot, remoteRoot, directories, files, totalBytes, conflictPolicy, verification, transferCancellation.Token) : UploadTree(client!, localRoot, remoteRoot, directories, files, totalBytes, conflictPolicy, verification, transferCancellation.Token));
@@ -55,9 +57,9 @@ namespace Copy2Deck;
         }
         catch (OperationCanceledException) { progressLabel.Text = "Copy cancelled"; Log("Transfer cancelled by user."); }
         catch (Exception ex) { progressLabel.Text = "Copy failed"; LogException("Transfer failed", ex); MessageBox.Show(FriendlyError(ex) + "\n\nFull details are in the Debug log.", "Copy failed", MessageBoxButtons.OK, MessageBoxIcon.Error); }
-        finally { progress.Style = managerProgress.Style = ProgressBarStyle.Continuous; transferCancellation.Dispose(); transferCancellation=null; SetTransferring(false); }
+        finally { progress.Style = managerProgress.Style = ProgressBarStyle.Continuous; transferCancellation.Dispose(); transferCancellation = null; SetTransferring(false); }
     }
- async Task CheckFreeSpaceAsync(SftpClient sftp, string destination, long requiredBytes, CancellationToken token)
+    async Task CheckFreeSpaceAsync(SftpClient sftp, string destination, long requiredBytes, CancellationToken token)
     {
         try
         {
@@ -111,13 +113,15 @@ namespace Copy2Deck;
                     using var stream = file.OpenRead();
                     using var stopOnCancel = token.Register(stream.Dispose);
                     long baseNetwork = networkCompleted;
-                    sftp.UploadFile(stream, remotePath, true, uploaded => {
+                    sftp.UploadFile(stream, remotePath, true, uploaded =>
+                    {
                         if (token.IsCancellationRequested) return;
                         long done = completed + (long)uploaded;
                         long network = baseNetwork + (long)uploaded;
-                        long now=Environment.TickCount64;
-                        if(done>=totalBytes||now-Interlocked.Read(ref lastProgressUiTick)>=150){
-                            Interlocked.Exchange(ref lastProgressUiTick,now);
+                        long now = Environment.TickCount64;
+                        if (done >= totalBytes || now - Interlocked.Read(ref lastProgressUiTick) >= 150)
+                        {
+                            Interlocked.Exchange(ref lastProgressUiTick, now);
                             BeginInvoke(() => UpdateProgress(done, totalBytes, network, timer.Elapsed, filesDone, files.Count, file.Name));
                         }
                     });
@@ -147,10 +151,13 @@ namespace Copy2Deck;
         if (files.Count == 0) BeginInvoke(() => UpdateProgress(1, 1, 0, timer.Elapsed, 0, 0, "Empty folder structure created"));
         return new TransferResult(uploaded, skipped, failed);
     }
-    sealed class Work {
-        public readonly object Gate = new(); public readonly List<string> Failed = []; public long Completed, NetworkCompleted = 0;
+    sealed class Work
+    {
+        public readonly object Gate = new();
+        public readonly List<string> Failed = [];
+        public long Completed, NetworkCompleted = 0;
         public int FilesDone = 0, Uploaded = 0, Skipped = 0;
-        public ConcurrentQueue<(FileInfo File,string RemotePath)> Pending=new();
+        public ConcurrentQueue<(FileInfo File, string RemotePath)> Pending = new();
     }
     TransferResult UploadTreeParallel(
         SftpClient coordinator,
@@ -171,7 +178,11 @@ namespace Copy2Deck;
             string remotePath = CombineRemote(remoteRoot, Path.GetRelativePath(localRoot, file.FullName));
             work.Pending.Enqueue((file,remotePath));
         }
-        if(work.Pending.IsEmpty){BeginInvoke(()=>UpdateProgress(totalBytes,totalBytes,0,TimeSpan.Zero,0,0,"High-speed dialogs complete"));return new TransferResult(0,work.Skipped,[]);}
+        if(work.Pending.IsEmpty)
+        {
+            BeginInvoke(()=>UpdateProgress(totalBytes,totalBytes,0,TimeSpan.Zero,0,0,"High-speed dialogs complete"));
+            return new TransferResult(0,work.Skipped,[]);
+        }
         string host=coordinator.ConnectionInfo.Host,username=coordinator.ConnectionInfo.Username,password=(string)Invoke(()=>passwordBox.Text);
         int port=coordinator.ConnectionInfo.Port;
         var identities=LoadTrustedHosts();
@@ -190,9 +201,11 @@ namespace Copy2Deck;
         // Files have already created their ancestors. Do not issue one remote mkdir for every
         // parent in a large directory tree; structure-only folders still use the create-on-demand path.
         var directoriesWithFiles=new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-        foreach(var file in files) {
+        foreach(var file in files)
+        {
             var directory=file.Directory;
-            while(directory!=null&&directory.FullName.StartsWith(localRoot,StringComparison.OrdinalIgnoreCase)) {
+            while(directory!=null&&directory.FullName.StartsWith(localRoot,StringComparison.OrdinalIgnoreCase))
+            {
                 directoriesWithFiles.Add(directory.FullName);
                 if(string.Equals(directory.FullName,localRoot,StringComparison.OrdinalIgnoreCase))break;
                 directory=directory.Parent;
@@ -233,75 +246,91 @@ namespace Copy2Deck;
             interactive:false);
         using var sftp=new SftpClient(connectionInfo);
         sftp.BufferSize=256*1024;
-        sftp.KeepAliveInterval=TimeSpan.FromSeconds(30);sftp.ConnectionInfo.Timeout=TimeSpan.FromSeconds(60);
+        sftp.KeepAliveInterval=TimeSpan.FromSeconds(30);
+        sftp.ConnectionInfo.Timeout=TimeSpan.FromSeconds(60);
         Connect(sftp,$"Steam Deck high-speed channel {channelNumber}");
         EnsureRemoteDirectory(sftp,remoteRoot);
-            while (work.Pending.TryDequeue(out var item)) {
-                token.ThrowIfCancellationRequested();
-                RunParallelUploadOnce(channelNumber,sftp,item,localRoot,remoteRoot,createdDirectories,conflictPolicy,verification,work,totalBytes,fileCount,timer,token);}
+        while (work.Pending.TryDequeue(out var item))
+        {
+            token.ThrowIfCancellationRequested();
+            RunParallelUploadOnce(channelNumber,sftp,item,localRoot,remoteRoot,createdDirectories,conflictPolicy,verification,work,totalBytes,fileCount,timer,token);
+        }
     }
-    void RunParallelUploadOnce(int channelNumber,SftpClient sftp,(FileInfo File,string RemotePath)item,string localRoot,string remoteRoot,HashSet<string> createdDirectories,ConflictPolicy conflictPolicy,VerificationMode verification,Work work,long totalBytes,int fileCount,Stopwatch timer,CancellationToken token)
+    void RunParallelUploadOnce(int channelNumber, SftpClient sftp, (FileInfo File, string RemotePath) item, string localRoot, string remoteRoot, HashSet<string> createdDirectories, ConflictPolicy conflictPolicy, VerificationMode verification, Work work, long totalBytes, int fileCount, Stopwatch timer, CancellationToken token)
     {
-        var file=item.File;var remotePath=item.RemotePath;
-        string parent=remotePath[..remotePath.LastIndexOf('/')];
-        EnsureRemoteDirectoryCached(sftp,parent,remoteRoot,createdDirectories,token);
-        if(!ShouldUpload(sftp,file,remotePath,conflictPolicy)){
+        var file = item.File;
+        var remotePath = item.RemotePath;
+        string parent = remotePath[..remotePath.LastIndexOf('/')];
+        EnsureRemoteDirectoryCached(sftp, parent, remoteRoot, createdDirectories, token);
+        if (!ShouldUpload(sftp, file, remotePath, conflictPolicy))
+        {
             int fileNumber;
             long skippedBytes;
             long skippedNetwork;
-            lock(work.Gate)
+            lock (work.Gate)
             {
-                work.Completed+=file.Length;
-                fileNumber=++work.FilesDone;
+                work.Completed += file.Length;
+                fileNumber = ++work.FilesDone;
                 work.Skipped++;
-                skippedBytes=work.Completed;
-                skippedNetwork=work.NetworkCompleted;
+                skippedBytes = work.Completed;
+                skippedNetwork = work.NetworkCompleted;
             }
-            Log($"Skipped existing: {remotePath}");BeginInvoke(()=>UpdateProgress(skippedBytes,totalBytes,skippedNetwork,timer.Elapsed,fileNumber,fileCount,file.Name));
+            Log($"Skipped existing: {remotePath}");
+            BeginInvoke(() => UpdateProgress(skippedBytes, totalBytes, skippedNetwork, timer.Elapsed, fileNumber, fileCount, file.Name));
             return;
         }
-        bool success=false;
-        for(int attempt=1;attempt<=3&&!success;attempt++)
+        bool success = false;
+        for (int attempt = 1; attempt <= 3 && !success; attempt++)
         {
             try
             {
-                token.ThrowIfCancellationRequested();if(!sftp.IsConnected)sftp.Connect();
-                lock(work.Gate)Log($"[channel {channelNumber}] Uploading{(attempt>1?$" (attempt {attempt}/3)":"")}: {file.FullName} -> {remotePath} ({FormatBytes(file.Length)})");
-                using var stream=file.OpenRead();long baseTotal,baseNetwork;lock(work.Gate){baseTotal=work.Completed;baseNetwork=work.NetworkCompleted;}
-                using var stopOnCancel=token.Register(stream.Dispose);
-                sftp.UploadFile(stream,remotePath,true,uploaded=>
+                token.ThrowIfCancellationRequested();
+                if (!sftp.IsConnected) sftp.Connect();
+                lock (work.Gate) Log($"[channel {channelNumber}] Uploading{(attempt > 1 ? $" (attempt {attempt}/3)" : "")}: {file.FullName} -> {remotePath} ({FormatBytes(file.Length)})");
+                using var stream = file.OpenRead();
+                long baseTotal, baseNetwork;
+                lock (work.Gate) { baseTotal = work.Completed; baseNetwork = work.NetworkCompleted; }
+                using var stopOnCancel = token.Register(stream.Dispose);
+                sftp.UploadFile(stream, remotePath, true, uploaded =>
                 {
-                    if(token.IsCancellationRequested)return;
-                    long done=baseTotal+(long)uploaded,network=baseNetwork+(long)uploaded;
-                    long now=Environment.TickCount64;
-                    if(done>=totalBytes||now-Interlocked.Read(ref lastProgressUiTick)>=150)
+                    if (token.IsCancellationRequested) return;
+                    long done = baseTotal + (long)uploaded, network = baseNetwork + (long)uploaded;
+                    long now = Environment.TickCount64;
+                    if (done >= totalBytes || now - Interlocked.Read(ref lastProgressUiTick) >= 150)
                     {
-                        Interlocked.Exchange(ref lastProgressUiTick,now);
-                        int filesDone=Volatile.Read(ref work.FilesDone);
-                        BeginInvoke(()=>UpdateProgress(done,totalBytes,network,timer.Elapsed,filesDone,fileCount,file.Name));
+                        Interlocked.Exchange(ref lastProgressUiTick, now);
+                        int filesDone = Volatile.Read(ref work.FilesDone);
+                        BeginInvoke(() => UpdateProgress(done, totalBytes, network, timer.Elapsed, filesDone, fileCount, file.Name));
                     }
                 });
-                sftp.SetLastWriteTimeUtc(remotePath,file.LastWriteTimeUtc);VerifyFile(sftp,file,remotePath,verification,token);success=true;
+                sftp.SetLastWriteTimeUtc(remotePath, file.LastWriteTimeUtc);
+                VerifyFile(sftp, file, remotePath, verification, token);
+                success = true;
             }
-            catch(OperationCanceledException){throw;}
-            catch(Exception)when(token.IsCancellationRequested){throw new OperationCanceledException(token);}
-            catch(Exception ex){LogException($"[channel {channelNumber}] Attempt {attempt}/3 failed for {remotePath}",ex);
-                if(attempt<3){ token.WaitHandle.WaitOne(TimeSpan.FromSeconds(attempt));token.ThrowIfCancellationRequested();}}
+            catch (OperationCanceledException) { throw; }
+            catch (Exception) when (token.IsCancellationRequested) { throw new OperationCanceledException(token); }
+            catch (Exception ex)
+            {
+                LogException($"[channel {channelNumber}] Attempt {attempt}/3 failed for {remotePath}", ex);
+                if (attempt < 3) { token.WaitHandle.WaitOne(TimeSpan.FromSeconds(attempt)); token.ThrowIfCancellationRequested(); }
+            }
         }
         int progressFile;
         long progressBytes;
         long progressNetwork;
-        lock(work.Gate)
+        lock (work.Gate)
         {
-            work.Completed+=file.Length;
-            progressFile=++work.FilesDone;
-            if(success){work.NetworkCompleted+=file.Length;work.Uploaded++;}else work.Failed.Add(file.FullName);
-            progressBytes=work.Completed;
-            progressNetwork=work.NetworkCompleted;
+            work.Completed += file.Length;
+            progressFile = ++work.FilesDone;
+            if (success) { work.NetworkCompleted += file.Length; work.Uploaded++; } else work.Failed.Add(file.FullName);
+            progressBytes = work.Completed;
+            progressNetwork = work.NetworkCompleted;
         }
-        if(success)Log($"[channel {channelNumber}] Uploaded and verified: {remotePath}");else Log($"[channel {channelNumber}] FAILED after three attempts: {file.FullName} -> {remotePath}");
-        BeginInvoke(()=>UpdateProgress(progressBytes,totalBytes,progressNetwork,timer.Elapsed,progressFile,fileCount,file.Name));}
- bool ShouldUpload(SftpClient sftp, FileInfo local, string remotePath, ConflictPolicy policy)
+        if (success) Log($"[channel {channelNumber}] Uploaded and verified: {remotePath}");
+        else Log($"[channel {channelNumber}] FAILED after three attempts: {file.FullName} -> {remotePath}");
+        BeginInvoke(() => UpdateProgress(progressBytes, totalBytes, progressNetwork, timer.Elapsed, progressFile, fileCount, file.Name));
+    }
+    bool ShouldUpload(SftpClient sftp, FileInfo local, string remotePath, ConflictPolicy policy)
     {
         if (policy == ConflictPolicy.OverwriteAll || !sftp.Exists(remotePath)) return true;
         if (policy == ConflictPolicy.SkipAll) return false;
@@ -311,7 +340,7 @@ namespace Copy2Deck;
         if (answer == DialogResult.Cancel) { transferCancellation?.Cancel(); throw new OperationCanceledException(); }
         return answer == DialogResult.Yes;
     }
- static void VerifyFile(SftpClient sftp, FileInfo local, string remotePath, VerificationMode mode, CancellationToken token)
+    static void VerifyFile(SftpClient sftp, FileInfo local, string remotePath, VerificationMode mode, CancellationToken token)
     {
         if (mode == VerificationMode.None) return;
         var remote = sftp.GetAttributes(remotePath);
@@ -320,7 +349,8 @@ namespace Copy2Deck;
         {
             // SHA-256 is opt-in because it reads both files again.
             token.ThrowIfCancellationRequested();
-            using var localStream = local.OpenRead();using var remoteStream = sftp.OpenRead(remotePath);
+            using var localStream = local.OpenRead();
+            using var remoteStream = sftp.OpenRead(remotePath);
             byte[] localHash = System.Security.Cryptography.SHA256.HashData(localStream);
             byte[] remoteHash = System.Security.Cryptography.SHA256.HashData(remoteStream);
             if (!System.Security.Cryptography.CryptographicOperations.FixedTimeEquals(localHash, remoteHash)) throw new IOException("SHA-256 verification failed for " + remotePath + ".");
@@ -336,7 +366,7 @@ namespace Copy2Deck;
         string eta=rate<=0?"calculating…":FormatDuration(TimeSpan.FromSeconds(Math.Max(0,total-done)/rate));
         progressLabel.Text=managerStatus.Text=$"{percent:P0}  •  {filesDone:N0}/{totalFiles:N0} files  •  {FormatBytes((long)rate)}/s  •  ETA {eta}  •  {fileName}";
     }
- void SetTransferring(bool busy)
+    void SetTransferring(bool busy)
     {
         startButton.Enabled = !busy; cancelButton.Enabled = busy; connectButton.Enabled = !busy;
         localBrowseButton.Enabled = remoteBrowseButton.Enabled = remoteBox.Enabled = conflictBox.Enabled = verificationBox.Enabled = !busy;
@@ -348,11 +378,19 @@ namespace Copy2Deck;
     async Task LoadManagerDirectoryAsync(string requestedPath)
     {
         if (client?.IsConnected != true) { managerStatus.Text = "Connect to your Steam Deck first."; return; }
-        string path = NormalizeRemote(requestedPath);SetManagerBusy(true,"Loading " + path + "…");
+        string path = NormalizeRemote(requestedPath);
+        SetManagerBusy(true, "Loading " + path + "…");
         try
         {
-            var result=await Task.Run(()=>{var list=DeckManager.List(client,path);var info=DiskInformation.TryGet(client,path,out var disk)?disk:null;return (list,free:info?.FreeBytes??-1L,total:info?.TotalBytes??-1L);});
-            var entries = result.list;managerList.BeginUpdate();managerList.Items.Clear();
+            var result = await Task.Run(() =>
+            {
+                var list = DeckManager.List(client, path);
+                var info = DiskInformation.TryGet(client, path, out var disk) ? disk : null;
+                return (list, free: info?.FreeBytes ?? -1L, total: info?.TotalBytes ?? -1L);
+            });
+            var entries = result.list;
+            managerList.BeginUpdate();
+            managerList.Items.Clear();
             foreach (var entry in entries)
             {
                 var item = new ListViewItem(entry.IsDirectory ? "📁 " + entry.Name : entry.Name) { Tag = entry };
@@ -362,54 +400,64 @@ namespace Copy2Deck;
                 managerList.Items.Add(item);
             }
             managerList.EndUpdate(); managerPathBox.Text = path;
-            managerStatus.Text=result.free>=0?$"{entries.Count:N0} items  •  {FormatBytes(result.free)} free of {FormatBytes(result.total)}  •  {path}":$"{entries.Count:N0} items in {path}";Log($"Deck Manager listed {path} ({entries.Count:N0} items).");
+            managerStatus.Text = result.free >= 0 ? $"{entries.Count:N0} items  •  {FormatBytes(result.free)} free of {FormatBytes(result.total)}  •  {path}" : $"{entries.Count:N0} items in {path}";
+            Log($"Deck Manager listed {path} ({entries.Count:N0} items).");
         }
         catch (Exception ex) { LogException("Deck Manager could not open " + path, ex); MessageBox.Show(FriendlyError(ex), "Could not open folder", MessageBoxButtons.OK, MessageBoxIcon.Error); }
         finally { SetManagerBusy(false, null); }
     }
- async Task RefreshManagerQuickLocationsAsync(){
-        if(client?.IsConnected!=true)return;
-        try{
-            var locations=await Task.Run(()=>QuickLocationDiscovery.Discover(client));
-            managerQuickLocations.BeginUpdate();managerQuickLocations.Items.Clear();
-            foreach(var location in locations)managerQuickLocations.Items.Add(location);
-            managerQuickLocations.EndUpdate();Log($"Detected {locations.Count:N0} Steam Deck quick locations.");
-        }catch(Exception exception){LogException("Could not discover quick locations",exception);}
-    }
- async Task RefreshGamesAsync()
+    async Task RefreshManagerQuickLocationsAsync()
     {
-        if(client?.IsConnected!=true)return;
-        gamesRefreshButton.Enabled=false;gamesStatus.Text="Scanning Steam libraries and game manifests…";
+        if (client?.IsConnected != true) return;
         try
         {
-            discoveredGames=await Task.Run(()=>SteamGameDiscovery.Discover(client));
+            var locations = await Task.Run(() => QuickLocationDiscovery.Discover(client));
+            managerQuickLocations.BeginUpdate();
+            managerQuickLocations.Items.Clear();
+            foreach (var location in locations) managerQuickLocations.Items.Add(location);
+            managerQuickLocations.EndUpdate();
+            Log($"Detected {locations.Count:N0} Steam Deck quick locations.");
+        }
+        catch (Exception exception) { LogException("Could not discover quick locations", exception); }
+    }
+    async Task RefreshGamesAsync()
+    {
+        if (client?.IsConnected != true) return;
+        gamesRefreshButton.Enabled = false;
+        gamesStatus.Text = "Scanning Steam libraries and game manifests…";
+        try
+        {
+            discoveredGames = await Task.Run(() => SteamGameDiscovery.Discover(client));
             PopulateGamesList();
-            gamesStatus.Text=$"Found {discoveredGames.Count:N0} installed Steam games.";
+            gamesStatus.Text = $"Found {discoveredGames.Count:N0} installed Steam games.";
             Log($"Games scan found {discoveredGames.Count:N0} installed games.");
         }
-        catch(Exception exception)
+        catch (Exception exception)
         {
-            LogException("Games scan failed",exception);gamesStatus.Text="Game scan failed.";
-            MessageBox.Show(FriendlyError(exception),"Could not scan games",MessageBoxButtons.OK,MessageBoxIcon.Error);
+            LogException("Games scan failed", exception);
+            gamesStatus.Text = "Game scan failed.";
+            MessageBox.Show(FriendlyError(exception), "Could not scan games", MessageBoxButtons.OK, MessageBoxIcon.Error);
         }
-        finally{gamesRefreshButton.Enabled=client?.IsConnected==true;}
+        finally { gamesRefreshButton.Enabled = client?.IsConnected == true; }
     }
     async Task RefreshNonSteamGamesAsync()
     {
-        if(client?.IsConnected!=true)return;
-        nonSteamRefreshButton.Enabled=false;nonSteamStatus.Text="Reading Steam shortcut libraries…";
+        if (client?.IsConnected != true) return;
+        nonSteamRefreshButton.Enabled = false;
+        nonSteamStatus.Text = "Reading Steam shortcut libraries…";
         try
         {
-            discoveredNonSteamGames=await Task.Run(()=>SteamShortcutLibrary.Discover(client));
+            discoveredNonSteamGames = await Task.Run(() => SteamShortcutLibrary.Discover(client));
             PopulateNonSteamGamesList();
-            nonSteamStatus.Text=$"Found {discoveredNonSteamGames.Count:N0} Non-Steam games across Steam user profiles.";
+            nonSteamStatus.Text = $"Found {discoveredNonSteamGames.Count:N0} Non-Steam games across Steam user profiles.";
             Log($"Non-Steam Games scan found {discoveredNonSteamGames.Count:N0} shortcuts.");
         }
-        catch(Exception exception)
+        catch (Exception exception)
         {
-            LogException("Non-Steam Games scan failed",exception);nonSteamStatus.Text="Non-Steam Games scan failed.";
-            MessageBox.Show(FriendlyError(exception),"Could not scan Non-Steam games",MessageBoxButtons.OK,MessageBoxIcon.Error);
+            LogException("Non-Steam Games scan failed", exception);
+            nonSteamStatus.Text = "Non-Steam Games scan failed.";
+            MessageBox.Show(FriendlyError(exception), "Could not scan Non-Steam games", MessageBoxButtons.OK, MessageBoxIcon.Error);
         }
-        finally{nonSteamRefreshButton.Enabled=client?.IsConnected==true;}
+        finally { nonSteamRefreshButton.Enabled = client?.IsConnected == true; }
     }
- }
+}
