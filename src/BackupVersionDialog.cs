@@ -20,7 +20,7 @@ internal sealed class BackupVersionDialog : Form
         MinimumSize = new Size(360, 280);
 
         // GetBackupVersions already hands the list in newest first.
-        versionList.Items.AddRange(versions.Select(x => (object)Path.GetFileName(x)).ToArray());
+        versionList.Items.AddRange(versions.Select(x => Path.GetFileName(x)).ToArray());
         if (versionList.Items.Count > 0) versionList.SelectedIndex = 0;
 
         var ok = new Button { Text = "OK", DialogResult = DialogResult.OK, AutoSize = true };

@@ -1,9 +1,9 @@
-namespace Copy2Deck;
-
 using System.Diagnostics;
 using System.IO.Compression;
 using Renci.SshNet;
 using System.Text.RegularExpressions;
+
+namespace Copy2Deck;
 
 internal sealed partial class MainForm
 {
@@ -150,7 +150,6 @@ internal sealed partial class MainForm
         CompressToZip = p.CompressToZip, VerifySizes = p.VerifySizes, LastBackup = p.LastBackup
     };
 
-
     private async Task ManagerGoUpAsync()
     {
         var current = NormalizeRemote(managerPathBox.Text);
@@ -165,7 +164,6 @@ internal sealed partial class MainForm
         if (entry.IsDirectory) await LoadManagerDirectoryAsync(entry.Path);
     }
 
-
     private void UpdateManagerButtons()
     {
         var connected = client?.IsConnected == true && transferCancellation is null;
@@ -177,10 +175,8 @@ internal sealed partial class MainForm
         managerAnalyzeButton.Enabled = managerStorageButton.Enabled = connected;
     }
 
-
     private void SetManagerBusy(bool busy, string? status = null)
     {
-
         managerList.Enabled = managerPathBox.Enabled = !busy;
         managerUpButton.Enabled = managerRefreshButton.Enabled = managerNewFolderButton.Enabled = managerUploadFileButton.Enabled = managerUploadFolderButton.Enabled = (client?.IsConnected == true && !busy);
         managerRenameButton.Enabled = managerDeleteButton.Enabled = managerSizeButton.Enabled = managerAnalyzeButton.Enabled = managerStorageButton.Enabled = false;

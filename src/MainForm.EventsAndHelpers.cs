@@ -1,6 +1,5 @@
 using Renci.SshNet;
 using System.Text;
-using Keys = System.Windows.Forms.Keys;
 
 namespace Copy2Deck;
 
@@ -297,7 +296,7 @@ internal sealed partial class MainForm : Form
         if (conflictMode == ConflictPolicy.Smart)
             return local.Length != remote.Size || Math.Abs((local.LastWriteTime - remote.Modified).TotalSeconds) > 2;
         bool overwrite = false;
-        Invoke(new Func<bool>(() => { overwrite = MessageBox.Show($"Replace {localPath}?", "File already exists", MessageBoxButtons.YesNo, MessageBoxIcon.Question) == DialogResult.Yes; return overwrite; }));
+        Invoke(() => overwrite = MessageBox.Show($"Replace {localPath}?", "File already exists", MessageBoxButtons.YesNo, MessageBoxIcon.Question) == DialogResult.Yes);
         return overwrite;
     }
 
