@@ -1,7 +1,7 @@
 using System.Diagnostics;
 using System.IO.Compression;
-using Renci.SshNet;
 using System.Text.RegularExpressions;
+using Renci.SshNet;
 
 namespace Copy2Deck;
 

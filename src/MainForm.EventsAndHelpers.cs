@@ -1,5 +1,5 @@
-using Renci.SshNet;
 using System.Text;
+using Renci.SshNet;
 
 namespace Copy2Deck;
 

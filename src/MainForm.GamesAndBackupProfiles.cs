@@ -1,5 +1,5 @@
-using System.Text.Json;
 using System.IO.Compression;
+using System.Text.Json;
 using Renci.SshNet;
 
 namespace Copy2Deck;
@@ -274,6 +274,7 @@ internal sealed partial class MainForm : Form
     };
 
     #endregion
+
     #region Backup profiles
 
     private void LoadBackupProfiles()

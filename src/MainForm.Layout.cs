@@ -1,4 +1,5 @@
 using System.Drawing.Drawing2D;
+using System.Drawing.Text;
 
 namespace Copy2Deck;
 
@@ -179,7 +180,7 @@ internal sealed partial class MainForm
         Bitmap image = new(490, 116);
         using Graphics g = Graphics.FromImage(image);
         g.SmoothingMode = SmoothingMode.AntiAlias;
-        g.TextRenderingHint = System.Drawing.Text.TextRenderingHint.AntiAliasGridFit;
+        g.TextRenderingHint = TextRenderingHint.AntiAliasGridFit;
         g.Clear(Paper);
         using (SolidBrush badge = new(Navy))
             g.FillEllipse(badge, 4, 12, 92, 92);

@@ -2,6 +2,7 @@ using System.Collections.Concurrent;
 using System.Diagnostics;
 using Renci.SshNet;
 using Renci.SshNet.Common;
+
 namespace Copy2Deck;
 
 internal sealed partial class MainForm : Form
@@ -59,6 +60,7 @@ internal sealed partial class MainForm : Form
         catch (Exception ex) { progressLabel.Text = "Copy failed"; LogException("Transfer failed", ex); MessageBox.Show(FriendlyError(ex) + "\n\nFull details are in the Debug log.", "Copy failed", MessageBoxButtons.OK, MessageBoxIcon.Error); }
         finally { progress.Style = managerProgress.Style = ProgressBarStyle.Continuous; transferCancellation.Dispose(); transferCancellation = null; SetTransferring(false); }
     }
+
     async Task CheckFreeSpaceAsync(SftpClient sftp, string destination, long requiredBytes, CancellationToken token)
     {
         try
@@ -76,6 +78,7 @@ internal sealed partial class MainForm : Form
             Log("Space check unavailable on this server; continuing. " + ex.Message);
         }
     }
+
     TransferResult UploadTree(SftpClient sftp, string localRoot, string remoteRoot, List<string> directories, List<FileInfo> files, long totalBytes, ConflictPolicy conflictPolicy, VerificationMode verification, CancellationToken token)
     {
         // Do not preflight thousands of mkdir round trips before the first file. Create the
@@ -151,6 +154,7 @@ internal sealed partial class MainForm : Form
         if (files.Count == 0) BeginInvoke(() => UpdateProgress(1, 1, 0, timer.Elapsed, 0, 0, "Empty folder structure created"));
         return new TransferResult(uploaded, skipped, failed);
     }
+
     sealed class Work
     {
         public readonly object Gate = new();
@@ -159,6 +163,7 @@ internal sealed partial class MainForm : Form
         public int FilesDone = 0, Uploaded = 0, Skipped = 0;
         public ConcurrentQueue<(FileInfo File, string RemotePath)> Pending = new();
     }
+
     TransferResult UploadTreeParallel(
         SftpClient coordinator,
         string localRoot,
@@ -223,6 +228,7 @@ internal sealed partial class MainForm : Form
         Log($"High-speed transfer complete: {channelCount} channels, {FormatBytes(work.NetworkCompleted)} sent in {FormatDuration(timer.Elapsed)}.");
         return new TransferResult(work.Uploaded,work.Skipped,work.Failed.OrderBy(p=>p,StringComparer.OrdinalIgnoreCase).ToList());
     }
+
     void ParallelUploadChannel(
         int channelNumber,
         string host,
@@ -256,6 +262,7 @@ internal sealed partial class MainForm : Form
             RunParallelUploadOnce(channelNumber,sftp,item,localRoot,remoteRoot,createdDirectories,conflictPolicy,verification,work,totalBytes,fileCount,timer,token);
         }
     }
+
     void RunParallelUploadOnce(int channelNumber, SftpClient sftp, (FileInfo File, string RemotePath) item, string localRoot, string remoteRoot, HashSet<string> createdDirectories, ConflictPolicy conflictPolicy, VerificationMode verification, Work work, long totalBytes, int fileCount, Stopwatch timer, CancellationToken token)
     {
         var file = item.File;
@@ -330,6 +337,7 @@ internal sealed partial class MainForm : Form
         else Log($"[channel {channelNumber}] FAILED after three attempts: {file.FullName} -> {remotePath}");
         BeginInvoke(() => UpdateProgress(progressBytes, totalBytes, progressNetwork, timer.Elapsed, progressFile, fileCount, file.Name));
     }
+
     bool ShouldUpload(SftpClient sftp, FileInfo local, string remotePath, ConflictPolicy policy)
     {
         if (policy == ConflictPolicy.OverwriteAll || !sftp.Exists(remotePath)) return true;
@@ -340,6 +348,7 @@ internal sealed partial class MainForm : Form
         if (answer == DialogResult.Cancel) { transferCancellation?.Cancel(); throw new OperationCanceledException(); }
         return answer == DialogResult.Yes;
     }
+
     static void VerifyFile(SftpClient sftp, FileInfo local, string remotePath, VerificationMode mode, CancellationToken token)
     {
         if (mode == VerificationMode.None) return;
@@ -356,6 +365,7 @@ internal sealed partial class MainForm : Form
             if (!System.Security.Cryptography.CryptographicOperations.FixedTimeEquals(localHash, remoteHash)) throw new IOException("SHA-256 verification failed for " + remotePath + ".");
         }
     }
+
     void UpdateProgress(long done, long total, long networkBytes, TimeSpan elapsed, int filesDone, int totalFiles, string fileName)
     {
         if(transferCancellation?.IsCancellationRequested!=false)return;
@@ -366,6 +376,7 @@ internal sealed partial class MainForm : Form
         string eta=rate<=0?"calculating…":FormatDuration(TimeSpan.FromSeconds(Math.Max(0,total-done)/rate));
         progressLabel.Text=managerStatus.Text=$"{percent:P0}  •  {filesDone:N0}/{totalFiles:N0} files  •  {FormatBytes((long)rate)}/s  •  ETA {eta}  •  {fileName}";
     }
+
     void SetTransferring(bool busy)
     {
         startButton.Enabled = !busy; cancelButton.Enabled = busy; connectButton.Enabled = !busy;
@@ -375,6 +386,7 @@ internal sealed partial class MainForm : Form
         nonSteamGamesTab.Enabled = !busy;
         backupsTab.Enabled = !busy;
     }
+
     async Task LoadManagerDirectoryAsync(string requestedPath)
     {
         if (client?.IsConnected != true) { managerStatus.Text = "Connect to your Steam Deck first."; return; }
@@ -406,6 +418,7 @@ internal sealed partial class MainForm : Form
         catch (Exception ex) { LogException("Deck Manager could not open " + path, ex); MessageBox.Show(FriendlyError(ex), "Could not open folder", MessageBoxButtons.OK, MessageBoxIcon.Error); }
         finally { SetManagerBusy(false, null); }
     }
+
     async Task RefreshManagerQuickLocationsAsync()
     {
         if (client?.IsConnected != true) return;
@@ -420,6 +433,7 @@ internal sealed partial class MainForm : Form
         }
         catch (Exception exception) { LogException("Could not discover quick locations", exception); }
     }
+
     async Task RefreshGamesAsync()
     {
         if (client?.IsConnected != true) return;
@@ -440,6 +454,7 @@ internal sealed partial class MainForm : Form
         }
         finally { gamesRefreshButton.Enabled = client?.IsConnected == true; }
     }
+
     async Task RefreshNonSteamGamesAsync()
     {
         if (client?.IsConnected != true) return;

@@ -1,4 +1,5 @@
 using Renci.SshNet;
+using Renci.SshNet.Sftp;
 
 namespace Copy2Deck;
 
@@ -33,7 +34,7 @@ internal static class QuickLocationDiscovery
 
     // SteamOS mounts cards at /run/media/<name>; some versions at /run/media/<user>/<name>.
     // Symbolic links are skipped: newer SteamOS links /run/media/<device> to the user layout's mount.
-    private static IEnumerable<Renci.SshNet.Sftp.ISftpFile> FindCards(SftpClient client)
+    private static IEnumerable<ISftpFile> FindCards(SftpClient client)
     {
         var user = client.ConnectionInfo.Username;
         foreach (var entry in Folders(client, "/run/media"))
@@ -43,7 +44,7 @@ internal static class QuickLocationDiscovery
         }
     }
 
-    private static List<Renci.SshNet.Sftp.ISftpFile> Folders(SftpClient client, string path)
+    private static List<ISftpFile> Folders(SftpClient client, string path)
     {
         try { return client.ListDirectory(path).Where(x => x.Name is not "." and not ".." && x.IsDirectory && !x.IsSymbolicLink).OrderBy(x => x.Name).ToList(); }
         catch (Exception) { return []; }

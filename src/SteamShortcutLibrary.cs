@@ -151,6 +151,7 @@ internal static class SteamShortcutLibrary
     private static string Normalize(string path) => "/" + string.Join('/', path.Replace('\\', '/').Split('/', StringSplitOptions.RemoveEmptyEntries));
     private static string Quote(string value) => "\"" + value.Trim('"') + "\"";
     private static string Unquote(string value) => value.Trim().Trim('"');
+
     private static string RemoteParent(string path)
     {
         var normalized = Normalize(path);
@@ -284,5 +285,6 @@ internal static class SteamShortcutLibrary
     }
 
     private sealed record KvValue(byte Type, string Name, object? Value);
+
     private sealed record SteamUser(string Id, string Path, DateTime Modified);
 }
