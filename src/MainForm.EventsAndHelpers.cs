@@ -14,7 +14,7 @@ internal sealed partial class MainForm : Form
     private static readonly Color Navy = Color.FromArgb(13, 37, 40);
     private static readonly Color Line = Color.FromArgb(220, 225, 220);
 
-    private void OnFormLoad(object? __, EventArgs _)
+    private void OnFormLoad(object? sender, EventArgs e)
     {
         var area = Screen.FromControl(this).WorkingArea;
         int width = Math.Min(1500, area.Width - 24);
@@ -32,95 +32,95 @@ internal sealed partial class MainForm : Form
         }
     }
 
-    private async void OnConnectClick(object? __, EventArgs _)
+    private async void OnConnectClick(object? sender, EventArgs e)
         => await ConnectAsync();
 
-    private async void OnConnectionDoctorClick(object? __, EventArgs _)
+    private async void OnConnectionDoctorClick(object? sender, EventArgs e)
         => await RunConnectionDoctorAsync();
 
-    private void OnChooseLocalFileClick(object? __, EventArgs _)
+    private void OnChooseLocalFileClick(object? sender, EventArgs e)
         => ChooseLocalFile();
 
-    private void OnChooseLocalFolderClick(object? __, EventArgs _)
+    private void OnChooseLocalFolderClick(object? sender, EventArgs e)
         => ChooseLocalFolder();
 
-    private async void OnBrowseRemoteClick(object? __, EventArgs _)
+    private async void OnBrowseRemoteClick(object? sender, EventArgs e)
         => await BrowseRemoteAsync();
 
-    private async void OnStartTransferClick(object? __, EventArgs _)
+    private async void OnStartTransferClick(object? sender, EventArgs e)
         => await StartTransferAsync();
 
-    private void OnCancelTransferClick(object? __, EventArgs _)
+    private void OnCancelTransferClick(object? sender, EventArgs e)
         => transferCancellation?.Cancel();
 
-    private async void OnManagerRefreshClick(object? __, EventArgs _)
+    private async void OnManagerRefreshClick(object? sender, EventArgs e)
         => await LoadManagerDirectoryAsync(managerPathBox.Text);
 
-    private async void OnManagerUpClick(object? __, EventArgs _)
+    private async void OnManagerUpClick(object? sender, EventArgs e)
         => await ManagerGoUpAsync();
 
-    private async void OnManagerOpenSelection(object? __, EventArgs _)
+    private async void OnManagerOpenSelection(object? sender, EventArgs e)
         => await OpenManagerSelectionAsync();
 
-    private void OnManagerItemDrag(object? __, ItemDragEventArgs e)
+    private void OnManagerItemDrag(object? sender, ItemDragEventArgs e)
         => StartRemoteDrag(e);
 
-    private void OnManagerSelectionChanged(object? __, EventArgs _)
+    private void OnManagerSelectionChanged(object? sender, EventArgs e)
         => UpdateManagerButtons();
 
-    private async void OnManagerNewFolderClick(object? __, EventArgs _)
+    private async void OnManagerNewFolderClick(object? sender, EventArgs e)
         => await CreateManagerFolderAsync();
 
-    private async void OnManagerUploadFileClick(object? __, EventArgs _)
+    private async void OnManagerUploadFileClick(object? sender, EventArgs e)
         => await ChooseManagerUploadFileAsync();
 
-    private async void OnManagerUploadFolderClick(object? __, EventArgs _)
+    private async void OnManagerUploadFolderClick(object? sender, EventArgs e)
         => await ChooseManagerUploadFolderAsync();
 
-    private async void OnManagerRenameClick(object? __, EventArgs _)
+    private async void OnManagerRenameClick(object? sender, EventArgs e)
         => await RenameOrMoveManagerSelectionAsync();
 
-    private async void OnManagerDeleteClick(object? __, EventArgs _)
+    private async void OnManagerDeleteClick(object? sender, EventArgs e)
         => await DeleteManagerSelectionAsync();
 
-    private async void OnManagerSizeClick(object? __, EventArgs _)
+    private async void OnManagerSizeClick(object? sender, EventArgs e)
         => await CalculateManagerSelectionSizeAsync();
 
-    private async void OnManagerAnalyzeClick(object? __, EventArgs _)
+    private async void OnManagerAnalyzeClick(object? sender, EventArgs e)
         => await AnalyzeManagerFolderSizesAsync();
 
-    private async void OnStorageOverviewClick(object? __, EventArgs _)
+    private async void OnStorageOverviewClick(object? sender, EventArgs e)
         => await ShowStorageOverviewAsync();
 
-    private void OnManagerColumnClick(object? _, ColumnClickEventArgs e)
+    private void OnManagerColumnClick(object? sender, ColumnClickEventArgs e)
         => SortManagerList(e.Column, false);
 
-    private void OnManagerListResize(object? __, EventArgs _)
+    private void OnManagerListResize(object? sender, EventArgs e)
         => ResizeFileListColumns(managerList);
 
-    private void OnLocalListActivate(object? __, EventArgs _)
+    private void OnLocalListActivate(object? sender, EventArgs e)
         => OpenLocalSelection();
 
-    private void OnLocalItemDrag(object? _, ItemDragEventArgs e)
+    private void OnLocalItemDrag(object? sender, ItemDragEventArgs e)
         => StartLocalDrag(e);
 
-    private void OnLocalListResize(object? __, EventArgs _)
+    private void OnLocalListResize(object? sender, EventArgs e)
         => ResizeFileListColumns(localList);
 
-    private void OnLocalUpClick(object? __, EventArgs _)
+    private void OnLocalUpClick(object? sender, EventArgs e)
         => NavigateLocalParent();
 
-    private void OnLocalRefreshClick(object? __, EventArgs _)
+    private void OnLocalRefreshClick(object? sender, EventArgs e)
         => LoadLocalDirectory(localPathBox.Text);
 
-    private void OnLocalQuickLocationChanged(object? __, EventArgs _)
+    private void OnLocalQuickLocationChanged(object? sender, EventArgs e)
     {
         if (localQuickLocations.SelectedItem is QuickLocation location
             && Directory.Exists(location.Path))
             LoadLocalDirectory(location.Path);
     }
 
-    private void OnLocalPathKeyDown(object? _, KeyEventArgs e)
+    private void OnLocalPathKeyDown(object? sender, KeyEventArgs e)
     {
         if (e.KeyCode == Keys.Enter)
         {
@@ -129,88 +129,88 @@ internal sealed partial class MainForm : Form
         }
     }
 
-    private async void OnRefreshGamesClick(object? __, EventArgs _)
+    private async void OnRefreshGamesClick(object? sender, EventArgs e)
         => await RefreshGamesAsync();
 
-    private void OnGamesFilterChanged(object? __, EventArgs _)
+    private void OnGamesFilterChanged(object? sender, EventArgs e)
         => PopulateGamesList();
 
-    private void OnGamesSelectionChanged(object? __, EventArgs _)
+    private void OnGamesSelectionChanged(object? sender, EventArgs e)
         => UpdateGameButtons();
 
-    private async void OnGamesListActivate(object? __, EventArgs _)
+    private async void OnGamesListActivate(object? sender, EventArgs e)
         => await OpenSelectedGameLocationAsync(GameLocation.Install);
 
-    private async void OnOpenInstallClick(object? __, EventArgs _)
+    private async void OnOpenInstallClick(object? sender, EventArgs e)
         => await OpenSelectedGameLocationAsync(GameLocation.Install);
 
-    private async void OnOpenCompatdataClick(object? __, EventArgs _)
+    private async void OnOpenCompatdataClick(object? sender, EventArgs e)
         => await OpenSelectedGameLocationAsync(GameLocation.Compatdata);
 
-    private async void OnOpenProtonUserClick(object? __, EventArgs _)
+    private async void OnOpenProtonUserClick(object? sender, EventArgs e)
         => await OpenSelectedGameLocationAsync(GameLocation.ProtonUser);
 
-    private async void OnOpenShaderClick(object? __, EventArgs _)
+    private async void OnOpenShaderClick(object? sender, EventArgs e)
         => await OpenSelectedGameLocationAsync(GameLocation.Shader);
 
-    private async void OnOpenWorkshopClick(object? __, EventArgs _)
+    private async void OnOpenWorkshopClick(object? sender, EventArgs e)
         => await OpenSelectedGameLocationAsync(GameLocation.Workshop);
 
-    private async void OnOpenUserDataClick(object? __, EventArgs _)
+    private async void OnOpenUserDataClick(object? sender, EventArgs e)
         => await OpenSelectedGameLocationAsync(GameLocation.UserData);
 
-    private async void OnGameStorageClick(object? __, EventArgs _)
+    private async void OnGameStorageClick(object? sender, EventArgs e)
         => await CalculateSelectedGameStorageAsync();
 
-    private async void OnRefreshNonSteamGamesClick(object? __, EventArgs _)
+    private async void OnRefreshNonSteamGamesClick(object? sender, EventArgs e)
         => await RefreshNonSteamGamesAsync();
 
-    private void OnNonSteamFilterChanged(object? __, EventArgs _)
+    private void OnNonSteamFilterChanged(object? sender, EventArgs e)
         => PopulateNonSteamGamesList();
 
-    private void OnNonSteamSelectionChanged(object? __, EventArgs _)
+    private void OnNonSteamSelectionChanged(object? sender, EventArgs e)
         => openNonSteamLocationButton.Enabled = removeNonSteamGameButton.Enabled = client?.IsConnected == true && nonSteamGamesList.SelectedItems.Count == 1;
 
-    private async void OnNonSteamListActivate(object? __, EventArgs _)
+    private async void OnNonSteamListActivate(object? sender, EventArgs e)
         => await OpenSelectedNonSteamLocationAsync();
 
-    private async void OnOpenNonSteamLocationClick(object? __, EventArgs _)
+    private async void OnOpenNonSteamLocationClick(object? sender, EventArgs e)
         => await OpenSelectedNonSteamLocationAsync();
 
-    private async void OnRemoveNonSteamGameClick(object? __, EventArgs _)
+    private async void OnRemoveNonSteamGameClick(object? sender, EventArgs e)
         => await RemoveSelectedNonSteamGameAsync();
 
-    private void OnNewBackupProfileClick(object? __, EventArgs _)
+    private void OnNewBackupProfileClick(object? sender, EventArgs e)
         => CreateBackupProfile();
 
-    private void OnEditBackupProfileClick(object? __, EventArgs _)
+    private void OnEditBackupProfileClick(object? sender, EventArgs e)
         => EditSelectedBackupProfile();
 
-    private void OnDeleteBackupProfileClick(object? __, EventArgs _)
+    private void OnDeleteBackupProfileClick(object? sender, EventArgs e)
         => DeleteSelectedBackupProfile();
 
-    private async void OnPreviewBackupClick(object? __, EventArgs _)
+    private async void OnPreviewBackupClick(object? sender, EventArgs e)
         => await PreviewSelectedBackupAsync();
 
-    private async void OnRunBackupClick(object? __, EventArgs _)
+    private async void OnRunBackupClick(object? sender, EventArgs e)
         => await RunSelectedBackupAsync();
 
-    private async void OnRestoreBackupClick(object? __, EventArgs _)
+    private async void OnRestoreBackupClick(object? sender, EventArgs e)
         => await RestoreSelectedBackupAsync();
 
-    private void OnOpenBackupFolderClick(object? __, EventArgs _)
+    private void OnOpenBackupFolderClick(object? sender, EventArgs e)
         => OpenSelectedBackupFolder();
 
-    private void OnBackupSelectionChanged(object? __, EventArgs _)
+    private void OnBackupSelectionChanged(object? sender, EventArgs e)
         => UpdateBackupButtons();
 
-    private async void OnManagerQuickLocationChanged(object? __, EventArgs _)
+    private async void OnManagerQuickLocationChanged(object? sender, EventArgs e)
     {
         if (managerQuickLocations.SelectedItem is QuickLocation location)
             await LoadManagerDirectoryAsync(location.Path);
     }
 
-    private async void OnManagerPathKeyDown(object? _, KeyEventArgs e)
+    private async void OnManagerPathKeyDown(object? sender, KeyEventArgs e)
     {
         if (e.KeyCode == Keys.Enter)
         {
@@ -219,7 +219,7 @@ internal sealed partial class MainForm : Form
         }
     }
 
-    private async void OnMainTabChanged(object? __, EventArgs _)
+    private async void OnMainTabChanged(object? sender, EventArgs e)
     {
         if (mainTabs.SelectedTab == managerTab && client?.IsConnected == true && managerList.Items.Count == 0)
             await LoadManagerDirectoryAsync(managerPathBox.Text);
@@ -229,7 +229,7 @@ internal sealed partial class MainForm : Form
             await RefreshNonSteamGamesAsync();
     }
 
-    private void OnSetupHelpClicked(object? __, LinkLabelLinkClickedEventArgs ___)
+    private void OnSetupHelpClicked(object? sender, LinkLabelLinkClickedEventArgs e)
     {
         Log("Opened Steam Deck setup help.");
         using var dialog = new SetupHelpDialog();
@@ -436,12 +436,12 @@ internal sealed partial class MainForm : Form
         };
     }
 
-    private void OnLogFlushTick(object? _, EventArgs __)
+    private void OnLogFlushTick(object? sender, EventArgs e)
     {
         FlushPendingLogs();
     }
 
-    private void OnFormClosing(object? _, FormClosingEventArgs __)
+    private void OnFormClosing(object? sender, FormClosingEventArgs e)
     {
         logFlushTimer.Stop();
         FlushPendingLogs();
@@ -449,7 +449,7 @@ internal sealed partial class MainForm : Form
         client?.Dispose();
     }
 
-    private void OnSaveConnectionChanged(object? _, EventArgs __)
+    private void OnSaveConnectionChanged(object? sender, EventArgs e)
     {
         if (!saveConnectionCheckBox.Checked)
             DeleteSavedConnection();
