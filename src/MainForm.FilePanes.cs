@@ -370,7 +370,7 @@ sealed partial class MainForm : Form
             return;
 
         Log($"Opening remote folder browser at {remoteBox.Text}");
-        using var dialog = new RemoteFolderDialog(client, remoteBox.Text, Log, (context, exception) => LogException(context, exception));
+        using var dialog = new RemoteFolderDialog(client, remoteBox.Text, Log, LogException);
         if (await dialog.ShowAndLoadAsync(this) == DialogResult.OK)
         {
             remoteBox.Text = dialog.SelectedPath;

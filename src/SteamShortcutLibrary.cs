@@ -20,11 +20,11 @@ internal static class SteamShortcutLibrary
                 var root = Read(client, path);
                 foreach (var value in Children(root).Where(x => x.Type == 0))
                 {
-                    var v = Children(value);
-                    var name = StringValue(v, "appname");
-                    var exe = Unquote(StringValue(v, "exe"));
+                    var fields = Children(value);
+                    var name = StringValue(fields, "appname");
+                    var exe = Unquote(StringValue(fields, "exe"));
                     if (!string.IsNullOrWhiteSpace(name) && !string.IsNullOrWhiteSpace(exe))
-                        result.Add(new(name, exe, Unquote(StringValue(v, "StartDir")), StringValue(v, "LaunchOptions"), user.Id, (uint)IntValue(v, "appid")));
+                        result.Add(new(name, exe, Unquote(StringValue(fields, "StartDir")), StringValue(fields, "LaunchOptions"), user.Id, (uint)IntValue(fields, "appid")));
                 }
             }
             catch
